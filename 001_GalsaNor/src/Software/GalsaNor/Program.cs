@@ -177,7 +177,7 @@ namespace GalsaNor
             try
             {
                 string[] fileEntries;
-                string directorio = @".\Temp";
+                string directorio = @"./Temp";
                 string destDirectory = @"C:\Telemetry";
                 fileEntries = Directory.GetFiles(directorio);
                 foreach (string filePath in fileEntries)
@@ -196,7 +196,7 @@ namespace GalsaNor
                         log.Info(logLoc, "El archivo está en uso, se omite la copia hasta más adelante");
                     }
                     if (condition){
-                        string destFile = destDirectory + "\\" + fileName;
+                        string destFile = Path.Combine(destDirectory, fileName);
                         if (ext == ".smkt"){
                             destFile = Path.ChangeExtension(destFile, ".csv");
                         }
@@ -226,7 +226,7 @@ namespace GalsaNor
             try
             {
                 string[] fileEntries;
-                string directorio = @"..\Data\CloudServices";
+                string directorio = @"../Data/CloudServices";
                 string findExt = "log";
 
                 fileEntries = Directory.GetFiles(directorio);
@@ -262,7 +262,7 @@ namespace GalsaNor
             try
             {
                 string[] fileEntries;
-                string directorio = @".\Temp";
+                string directorio = @"./Temp";
                 string findExt = "smkr";
 
                 fileEntries = Directory.GetFiles(directorio);
@@ -301,13 +301,13 @@ namespace GalsaNor
             try
             {
                 string[] fileEntries;
-                string directorio = @".\Data\CloudServices";
+                string directorio = @"./Data/CloudServices";
                 string findExt = "log";
 
                 fileEntries = Directory.GetFiles(directorio);
                 foreach (string filePath in fileEntries) {
                     var x = filePath.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries);
-                    var y = filePath.Split(new[] { "CloudServices\\" }, StringSplitOptions.RemoveEmptyEntries);
+                    var y = filePath.Split(new[] { "CloudServices" + Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
                     var z = y[1].Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries);
                     var ext = x[1];
 
@@ -316,7 +316,7 @@ namespace GalsaNor
                         if (findExt == "log"){
                             if (File.GetLastWriteTime(filePath) < DateTime.Now.AddHours(-1))
                             {
-                                string renamed = y[0] + "\\CloudServices\\" + wmi.hwid + "_"+z[0] + ".csLog";
+                                string renamed = Path.Combine(y[0], "CloudServices", wmi.hwid + "_"+z[0] + ".csLog");
                                 File.Move(filePath, renamed);
                                 log.InfoBatch(logLoc, "Renombrado archivo a : " + renamed);
 
@@ -352,16 +352,16 @@ namespace GalsaNor
 
                 int result = 0;
                 string[] fileEntries;
-                string directorio = @".\Temp";
+                string directorio = @"./Temp";
                 string destination;
 
                 if (fileType == "CloudServices")
                 {
-                    directorio = @".\Data\CloudServices";
+                    directorio = @"./Data/CloudServices";
                 }
                 else
                 {
-                        directorio = @".\Temp";
+                        directorio = @"./Temp";
                 }
 
                 if(extension == "smklog"){
@@ -498,7 +498,7 @@ namespace GalsaNor
                     {
                         log.Info(logLoc, "[" + nIntentos + "/" + maxIntentos + "] Enviando archivo " + fileName + " a " + host + " con un tamaño de " + fileSize + " (kb)");
                         //aperturar archivo a enviar con libreria nativas de .Net
-                        FileStream srcStream = File.OpenRead(filePath);
+                        using FileStream srcStream = File.OpenRead(filePath);
                         //Creamos la conexión a ftp
                         FtpWebRequest Ftp = (FtpWebRequest)WebRequest.Create(host + directory + fileName);
                         Ftp.Method = WebRequestMethods.Ftp.UploadFile;
@@ -584,7 +584,7 @@ namespace GalsaNor
                     }catch (Exception e){
                         log.Info(logLoc, "Error al procesar el envio [0]: " + e.Message + e.StackTrace);
                         nIntentos++;
-                        if (nIntentos < maxIntentos){
+                        if (nIntentos <= maxIntentos){
                             log.Info(logLoc, "Se volverá a intentar enviar el archivo en 5 segundos... ");
                             Thread.Sleep(5000);
                         }else{
@@ -623,11 +623,11 @@ namespace GalsaNor
         {
             string folderPath = System.IO.Directory.GetCurrentDirectory();
             string[] subdirectoryEntries = System.IO.Directory.GetDirectories(folderPath, "*", System.IO.SearchOption.AllDirectories);
-            string CrashAddress = "Temp\\";
+            string CrashAddress = "Temp";
 
             foreach (string subdirectory in subdirectoryEntries)
             {
-                var splitter = subdirectory.Split('\\');
+                var splitter = subdirectory.Split(Path.DirectorySeparatorChar);
                 int size = splitter.Length - 1;
                 var date = splitter[size].Split('-');
                 int n;
@@ -649,7 +649,7 @@ namespace GalsaNor
 
                         try
                         {
-                            File.Copy(zipFileName, CrashAddress + "\\" + zipFileName);
+                            File.Copy(zipFileName, Path.Combine(CrashAddress, zipFileName));
                             File.Delete(zipFileName);
                             DeleteDirectory(subdirectory);
                         }catch (Exception e){

@@ -85,7 +85,7 @@ public class GalsaNorTests
     public void UploadsEachFileToItsServerAndCleansTemp()
     {
         using var f = new ProgramFolder();
-        string smkt = f.Write("Temp/s1.smkt", new string('t', 5000));
+        f.Write("Temp/s1.smkt", new string('t', 5000));
         f.Write("Temp/r1.smkrz", "replay");
         f.Write("Temp/s-off.smkt", "offline");
         f.Write("Temp/a.smklog", "log");

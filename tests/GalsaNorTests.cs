@@ -90,7 +90,6 @@ public class GalsaNorTests
         f.Write("Temp/s-off.smkt", "offline");
         f.Write("Temp/a.smklog", "log");
         f.Write("Temp/c.zip", "zip");
-        f.Write("Temp/c.csLog", "cslog");
         f.Write("Temp/old.smkr", "smkr");
 
         string output = f.Run();
@@ -98,8 +97,9 @@ public class GalsaNorTests
         Assert.Equal(new string('t', 5000), File.ReadAllText(Path.Combine(f.Ftp, "socrates/s1.smkt")));
         Assert.Equal("replay", File.ReadAllText(Path.Combine(f.Ftp, "socrates/r1.smkrz")));
         Assert.Equal("log", File.ReadAllText(Path.Combine(f.Ftp, "sfm/a.smklog")));
+        Assert.Equal("zip", File.ReadAllText(Path.Combine(f.Ftp, "sfm/c.zip")));
         Assert.Equal(new[] { f.P("Temp/s-off.smkt") }, Directory.GetFiles(f.P("Temp")));
-        Assert.Equal(3, Directory.GetFiles(f.Ftp, "*", SearchOption.AllDirectories).Length);
+        Assert.Equal(4, Directory.GetFiles(f.Ftp, "*", SearchOption.AllDirectories).Length);
         Assert.Contains("Enviando en modo particionado", output);
         Assert.Contains("Enviando en modo direct", output);
         Assert.Contains("No hay archivos pendientes de enviar, finalizando proceso...", output);
@@ -108,16 +108,19 @@ public class GalsaNorTests
     [Fact]
     public void FailedUploadIsTriedFiveTimesAndKeptForTheNextRun()
     {
-        using var f = new ProgramFolder(("FTP_pass", "wrong"), ("batchInterval", "7000"));
+        using var f = new ProgramFolder(("FTP_pass", "wrong"), ("batchInterval", "7000"), ("sfmFTP_TransferType", "2"));
         string smkt = f.Write("Temp/s1.smkt", "telemetry");
+        string smklog = f.Write("Temp/a.smklog", "log");
 
         string output = f.Run();
 
         Assert.Contains("[5/5] Enviando archivo s1.smkt", output);
+        Assert.Contains("[5/5] Enviando archivo a.smklog", output);
         Assert.DoesNotContain("[6/5]", output);
         Assert.Contains("El proceso se ejecutará de nuevo en 7 segundos", output);
         Assert.True(File.Exists(smkt));
-        Assert.Empty(Directory.GetFiles(f.Ftp, "*", SearchOption.AllDirectories));
+        Assert.True(File.Exists(smklog));
+        Assert.Empty(Directory.GetFiles(Path.Combine(f.Ftp, "socrates")));
     }
 
     [Fact]
@@ -145,13 +148,15 @@ public class GalsaNorTests
     {
         using var f = new ProgramFolder();
         f.Write("2024-05-06-10-00/sub/dump.txt", "crash");
+        f.Write("2024/notes.txt", "not a crash");
 
         string output = f.Run();
 
         Assert.Contains("Folder crash detectado! --> " + f.P("2024-05-06-10-00"), output);
-        Assert.Contains("eliminado fichero: ./Temp/" + f.Hwid + "_20240506.zip", output);
+        Assert.True(File.Exists(Path.Combine(f.Ftp, "sfm/" + f.Hwid + "_20240506.zip")));
         Assert.DoesNotContain("Error", output);
         Assert.False(Directory.Exists(f.P("2024-05-06-10-00")));
+        Assert.True(File.Exists(f.P("2024/notes.txt")));
     }
 
     [Fact]
@@ -166,6 +171,7 @@ public class GalsaNorTests
         string output = f.Run();
 
         Assert.Contains("Renombrado archivo a : ./Data/CloudServices/" + f.Hwid + "_old.csLog", output);
+        Assert.Equal("old", File.ReadAllText(Path.Combine(f.Ftp, "sfm/" + f.Hwid + "_old.csLog")));
         Assert.Equal(new[] { recent }, Directory.GetFiles(f.P("Data/CloudServices")));
         Assert.False(File.Exists(launcher));
     }

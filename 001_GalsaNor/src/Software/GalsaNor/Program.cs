@@ -381,7 +381,7 @@ namespace GalsaNor
                     var ext = x[1];
                     bool envio = true;
 
-                    if(ext == "csLog" || ext == "zip" || ext == "smkLog")
+                    if(ext == "smkLog")
                     {
                         log.Info(logLoc, "No procede enviar al servidor, eliminado fichero: " + filePath );
                         File.Delete(filePath);
@@ -578,6 +578,10 @@ namespace GalsaNor
                                 log.Info(logLoc, "El archivo no se ha enviado completamente [" + errorCounter / 1024 + "/" + buffer.Length / 1024 + "] Se volverá a intentar enviar más tarde");
                                 nIntentos++;
                                 archivosPendientes++;
+                                if (nIntentos > maxIntentos){
+                                    condition = false;
+                                    result = 3;
+                                }
                             }
                         }
                         log.Info(logLoc, "Envio finalizado");
@@ -633,7 +637,7 @@ namespace GalsaNor
                 int n;
                 bool isNumeric = Int32.TryParse(date[0], out n);
 
-                if (date[0].Length == 4 & isNumeric == true)
+                if (date[0].Length == 4 & isNumeric == true & date.Length > 2)
                 {
                     log.Info(logLoc, "Folder crash detectado! --> " + subdirectory);
 

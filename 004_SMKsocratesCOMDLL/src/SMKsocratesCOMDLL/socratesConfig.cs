@@ -15,7 +15,7 @@ namespace SMKsocratesCOMDLL
         public string FTP_TransferType;
         public string FTP_UseBinary;
         public string FTP_KeepAlive;
-        public int FTP_chukSize;
+        public int FTP_chunkSize;
 
         public string sfmFTP_host;
         public string sfmFTP_dir;
@@ -41,7 +41,7 @@ namespace SMKsocratesCOMDLL
             FTP_TransferType = cache.selectElements("FTP_TransferType");
             FTP_UseBinary = cache.selectElements("FTP_UseBinary");
             FTP_KeepAlive = cache.selectElements("FTP_KeepAlive");
-            FTP_chukSize = Int32.Parse(cache.selectElements("FTP_chukSize"));
+            FTP_chunkSize = Int32.Parse(cache.selectElements("FTP_chunkSize"));
 
             sfmFTP_host = cache.selectElements("sfmFTP_host");
             sfmFTP_dir = cache.selectElements("sfmFTP_dir");

@@ -447,11 +447,11 @@ namespace GalsaNor
                 string directory = "";
                 string user = "";
                 string pass = "";
-                string passiveSFM = "";
-                string transferTypeSFM = "";
-                string useBinarySFM = "";
-                string keepAliveSFM = "";
-                int FTP_chukSize = 2048;
+                string passive = "";
+                string transferType = "";
+                string useBinary = "";
+                string keepAlive = "";
+                int FTP_chunkSize = 2048;
 
                 if (destination != "Socrates"){
                     //Datos en caso que el host al que se deban enviar los archivos no sea Socrates
@@ -459,41 +459,41 @@ namespace GalsaNor
                     host = config.sfmFTP_host;
                     user = config.sfmFTP_user;
                     pass = config.sfmFTP_pass;
-                    passiveSFM = config.sfmFTP_passive;
-                    transferTypeSFM = config.sfmFTP_TransferType;
-                    useBinarySFM = config.sfmFTP_UseBinary;
-                    keepAliveSFM = config.sfmFTP_KeepAlive;
-                    FTP_chukSize = config.sfmFTP_chunkSize;
+                    passive = config.sfmFTP_passive;
+                    transferType = config.sfmFTP_TransferType;
+                    useBinary = config.sfmFTP_UseBinary;
+                    keepAlive = config.sfmFTP_KeepAlive;
+                    FTP_chunkSize = config.sfmFTP_chunkSize;
                 }else{
                     //Datos en caso que el host al que se deban enviar los archivos sea Socrates
                     directory = config.FTP_dir;
                     host = config.FTP_host;
                     user = config.FTP_user;
                     pass = config.FTP_pass;
-                    passiveSFM = config.FTP_passive;
-                    transferTypeSFM = config.FTP_TransferType;
-                    useBinarySFM = config.FTP_UseBinary;
-                    keepAliveSFM = config.FTP_KeepAlive;
-                    FTP_chukSize = config.FTP_chukSize;
+                    passive = config.FTP_passive;
+                    transferType = config.FTP_TransferType;
+                    useBinary = config.FTP_UseBinary;
+                    keepAlive = config.FTP_KeepAlive;
+                    FTP_chunkSize = config.FTP_chunkSize;
                 }
 
                 FileInfo fi = new FileInfo(filePath);
                 string fileSize = (fi.Length / 1024).ToString();
                 string fileName = fi.Name;
-                int errorCounter = 0;
+                int bytesSent = 0;
 
                 log.Info(logLoc, "Direccion FTP: " + host);
                 log.Info(logLoc, "Ruta FTP: " + directory);
                 log.Info(logLoc, "Usuario FTP: " + user);
-                log.Info(logLoc, "Passive FTP: " + Boolean.Parse(passiveSFM).ToString());
-                log.Info(logLoc, "Transfer Type: " + transferTypeSFM);
-                log.Info(logLoc, "Use Binary: " + Boolean.Parse(useBinarySFM).ToString());
-                log.Info(logLoc, "Keep Alive: " + Boolean.Parse(keepAliveSFM).ToString());
-                log.Info(logLoc, "Chunk Size: " + FTP_chukSize);
+                log.Info(logLoc, "Passive FTP: " + Boolean.Parse(passive).ToString());
+                log.Info(logLoc, "Transfer Type: " + transferType);
+                log.Info(logLoc, "Use Binary: " + Boolean.Parse(useBinary).ToString());
+                log.Info(logLoc, "Keep Alive: " + Boolean.Parse(keepAlive).ToString());
+                log.Info(logLoc, "Chunk Size: " + FTP_chunkSize);
 
                 while (condition)
                 {
-                    errorCounter = 0;
+                    bytesSent = 0;
                     try
                     {
                         log.Info(logLoc, "[" + nIntentos + "/" + maxIntentos + "] Enviando archivo " + fileName + " a " + host + " con un tamaño de " + fileSize + " (kb)");
@@ -503,9 +503,9 @@ namespace GalsaNor
                         FtpWebRequest Ftp = (FtpWebRequest)WebRequest.Create(host + directory + fileName);
                         Ftp.Method = WebRequestMethods.Ftp.UploadFile;
                         Ftp.Credentials = new NetworkCredential(user, pass);
-                        Ftp.UsePassive = Boolean.Parse(passiveSFM);
-                        Ftp.UseBinary = Boolean.Parse(useBinarySFM);
-                        Ftp.KeepAlive = Boolean.Parse(keepAliveSFM);
+                        Ftp.UsePassive = Boolean.Parse(passive);
+                        Ftp.UseBinary = Boolean.Parse(useBinary);
+                        Ftp.KeepAlive = Boolean.Parse(keepAlive);
                         Ftp.Timeout = -1;
                         Ftp.ReadWriteTimeout = -1;
                         Ftp.ContentLength = srcStream.Length;
@@ -516,10 +516,10 @@ namespace GalsaNor
 
                         using (Stream stream = Ftp.GetRequestStream())
                         {
-                            int chunkSize = buffer.Length > FTP_chukSize ? FTP_chukSize : buffer.Length;
+                            int chunkSize = buffer.Length > FTP_chunkSize ? FTP_chunkSize : buffer.Length;
                             log.Info(logLoc,"Comenzamos el envío");
                             int sended = 0;
-                            switch (transferTypeSFM)
+                            switch (transferType)
                             {
                                 case "0": //no particionado
                                     try
@@ -527,7 +527,7 @@ namespace GalsaNor
                                         log.Info(logLoc,"Enviando en modo direct");
                                         log.Info(logLoc, "Enviando....");
                                         stream.Write(buffer, 0, buffer.Length);
-                                        errorCounter = buffer.Length;
+                                        bytesSent = buffer.Length;
                                     }catch (Exception e){
                                         log.Error(logLoc, "Error al enviar archivo en modo direct: " + e.Message);
                                         nIntentos++;
@@ -540,15 +540,15 @@ namespace GalsaNor
                                         log.Info(logLoc, "Enviando en modo particionado");
                                         stopW.Reset();
                                         stopW.Start();
-                                        while (errorCounter < buffer.Length)
+                                        while (bytesSent < buffer.Length)
                                         {
-                                            stream.Write(buffer, errorCounter, chunkSize);
-                                            errorCounter += chunkSize;
+                                            stream.Write(buffer, bytesSent, chunkSize);
+                                            bytesSent += chunkSize;
                                             sended += chunkSize;
-                                            chunkSize = buffer.Length - errorCounter < chunkSize ? buffer.Length - errorCounter : chunkSize;
+                                            chunkSize = buffer.Length - bytesSent < chunkSize ? buffer.Length - bytesSent : chunkSize;
                                             if (stopW.Elapsed.TotalSeconds > 1){
                                                 var speed = sended / 1024 / stopW.Elapsed.TotalSeconds;
-                                                log.Info(logLoc, "Enviando " + fileName + ": " + errorCounter / 1024 + "/" + buffer.Length / 1024 + " (" + speed.ToString("0.00") + " Kb/seg)");
+                                                log.Info(logLoc, "Enviando " + fileName + ": " + bytesSent / 1024 + "/" + buffer.Length / 1024 + " (" + speed.ToString("0.00") + " Kb/seg)");
                                                 sended = 0;
                                                 stopW.Reset();
                                                 stopW.Start();
@@ -565,7 +565,7 @@ namespace GalsaNor
                             stream.Flush();
                             stream.Close();
                             srcStream.Close();
-                            if (errorCounter == buffer.Length)
+                            if (bytesSent == buffer.Length)
                             {
                                 log.Info(logLoc, "Archivo enviado correctamente al servidor " + host);
                                 condition = false;
@@ -575,7 +575,7 @@ namespace GalsaNor
                                     File.Delete(filePath);
                                 }
                             }else{
-                                log.Info(logLoc, "El archivo no se ha enviado completamente [" + errorCounter / 1024 + "/" + buffer.Length / 1024 + "] Se volverá a intentar enviar más tarde");
+                                log.Info(logLoc, "El archivo no se ha enviado completamente [" + bytesSent / 1024 + "/" + buffer.Length / 1024 + "] Se volverá a intentar enviar más tarde");
                                 nIntentos++;
                                 archivosPendientes++;
                                 if (nIntentos > maxIntentos){

@@ -28,7 +28,7 @@ namespace GalsaNor
             string sTypeS = cache.selectElements("softwareType");
             config = new socratesConfig(sTypeS);
 
-            System.Threading.Thread.Sleep(3000);
+            Thread.Sleep(3000);
 
             wmi.Load();
             
@@ -79,7 +79,7 @@ namespace GalsaNor
                 {
                     log.Info(logLoc, "El proceso se ejecutará de nuevo en " + intervalo / 1000 + " segundos");
                     repetido = 2;
-                    System.Threading.Thread.Sleep(intervalo);
+                    Thread.Sleep(intervalo);
                 }
                 else
                 {
@@ -122,7 +122,7 @@ namespace GalsaNor
             stopW.Start();
             try
             {
-                SMKCOM.WMI w = new SMKCOM.WMI();
+                WMI w = new WMI();
                 string result = w.getHardwareElement("sharedFolder");
                 log.Info(logLoc, "Resultado generación carpeta compartida: " + result);
             }
@@ -438,7 +438,7 @@ namespace GalsaNor
 
             try
             {
-                if (filePath == "" || filePath == "")
+                if (filePath == "")
                 {
                     throw new Exception("Parámetros vacíos");
                 }
@@ -506,8 +506,8 @@ namespace GalsaNor
                         Ftp.UsePassive = Boolean.Parse(passive);
                         Ftp.UseBinary = Boolean.Parse(useBinary);
                         Ftp.KeepAlive = Boolean.Parse(keepAlive);
-                        Ftp.Timeout = -1;
-                        Ftp.ReadWriteTimeout = -1;
+                        Ftp.Timeout = Timeout.Infinite;
+                        Ftp.ReadWriteTimeout = Timeout.Infinite;
                         Ftp.ContentLength = srcStream.Length;
                         //Generamos objetos para enviar el archivo
                         byte[] buffer = new byte[srcStream.Length];
@@ -570,7 +570,7 @@ namespace GalsaNor
                                 log.Info(logLoc, "Archivo enviado correctamente al servidor " + host);
                                 condition = false;
                                 if(File.Exists(filePath)){
-                                    System.Threading.Thread.Sleep(3000);
+                                    Thread.Sleep(3000);
                                     log.Info(logLoc, "Eliminando fichero: " + filePath);
                                     File.Delete(filePath);
                                 }
@@ -625,8 +625,8 @@ namespace GalsaNor
 
         public static void checkCrashFolder()
         {
-            string folderPath = System.IO.Directory.GetCurrentDirectory();
-            string[] subdirectoryEntries = System.IO.Directory.GetDirectories(folderPath, "*", System.IO.SearchOption.AllDirectories);
+            string folderPath = Directory.GetCurrentDirectory();
+            string[] subdirectoryEntries = Directory.GetDirectories(folderPath, "*", SearchOption.AllDirectories);
             string CrashAddress = "Temp";
 
             foreach (string subdirectory in subdirectoryEntries)
@@ -634,8 +634,7 @@ namespace GalsaNor
                 var splitter = subdirectory.Split(Path.DirectorySeparatorChar);
                 int size = splitter.Length - 1;
                 var date = splitter[size].Split('-');
-                int n;
-                bool isNumeric = Int32.TryParse(date[0], out n);
+                bool isNumeric = Int32.TryParse(date[0], out _);
 
                 if (date[0].Length == 4 & isNumeric == true & date.Length > 2)
                 {
@@ -659,7 +658,7 @@ namespace GalsaNor
                         }catch (Exception e){
                             log.Error(logLoc,"Error al borrar los archivos generados: " + e.Message);
                         }
-                    } catch (System.Exception ex1) {
+                    } catch (Exception ex1) {
                         log.Error(logLoc, "Error al crear el archivo zip: " + ex1.Message);
                     }
                 }

@@ -232,8 +232,8 @@ namespace GalsaNor
                 fileEntries = Directory.GetFiles(directorio);
                 foreach (string filePath in fileEntries)
                 {
-                    var x = filePath.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries);
-                    var ext = x[1];
+                    var pathParts = filePath.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries);
+                    var ext = pathParts[1];
 
                     if (findExt == ext)
                     {
@@ -268,8 +268,8 @@ namespace GalsaNor
                 fileEntries = Directory.GetFiles(directorio);
                 foreach (string filePath in fileEntries)
                 {
-                    var x = filePath.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries);
-                    var ext = x[1];
+                    var pathParts = filePath.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries);
+                    var ext = pathParts[1];
 
                     if (findExt == ext)
                     {
@@ -306,17 +306,17 @@ namespace GalsaNor
 
                 fileEntries = Directory.GetFiles(directorio);
                 foreach (string filePath in fileEntries) {
-                    var x = filePath.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries);
-                    var y = filePath.Split(new[] { "CloudServices" + Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
-                    var z = y[1].Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries);
-                    var ext = x[1];
+                    var pathParts = filePath.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries);
+                    var folderParts = filePath.Split(new[] { "CloudServices" + Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
+                    var nameParts = folderParts[1].Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries);
+                    var ext = pathParts[1];
 
                     if (findExt == ext)
                     {
                         if (findExt == "log"){
                             if (File.GetLastWriteTime(filePath) < DateTime.Now.AddHours(-1))
                             {
-                                string renamed = Path.Combine(y[0], "CloudServices", wmi.hwid + "_"+z[0] + ".csLog");
+                                string renamed = Path.Combine(folderParts[0], "CloudServices", wmi.hwid + "_"+nameParts[0] + ".csLog");
                                 File.Move(filePath, renamed);
                                 log.InfoBatch(logLoc, "Renombrado archivo a : " + renamed);
 
@@ -377,8 +377,8 @@ namespace GalsaNor
                 fileEntries = Directory.GetFiles(directorio);
                 foreach (string filePath in fileEntries){
                     FileInfo file = new FileInfo(filePath);
-                    var x = filePath.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries);
-                    var ext = x[1];
+                    var pathParts = filePath.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries);
+                    var ext = pathParts[1];
                     bool envio = true;
 
                     if(ext == "smkLog")
